@@ -1,0 +1,9 @@
+namespace TelneBex.WindowsVhdxBroker;
+
+internal sealed record BrokerConfig(
+    string SchemaVersion,
+    string AuthorizedSid,
+    string OwnedRoot,
+    string PipeName,
+    int MinimumCapacityMiB,
+    int MaximumCapacityMiB);

@@ -1,0 +1,14 @@
+namespace TelneBex.WindowsDeviceIdentity;
+
+/// <summary>
+/// AkHandle identifies which key signed; PcrSelection records which measurements the quote covers.
+/// </summary>
+internal sealed record QuoteResponse(
+    bool Ok,
+    string AttestationType,
+    string AttestationDataBase64,
+    string SignatureBase64,
+    string SignatureFormat,
+    PcrSelectionResponse PcrSelection,
+    uint AkHandle
+);
