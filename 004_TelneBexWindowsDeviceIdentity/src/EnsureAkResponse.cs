@@ -6,13 +6,13 @@ namespace TelneBex.WindowsDeviceIdentity;
 internal sealed record EnsureAkResponse(
     bool Ok,
     string Algorithm,
-    string KeyType,
-    string AttestationType,
-    string Provisioning,
-    bool QuoteCapable,
-    bool OperatorEnrollmentRequired,
+    string Storage,
+    string ProofKind,
+    string CapabilityProfile,
+    bool AttestationEligible,
+    bool ExportBlocked,
     string Provider,
-    bool Exportable,
-    string? PublicKeySpki,
+    bool UserProtected,
+    string? PublicKeySpkiBase64,
     string? PublicKeyFingerprint
 );

@@ -31,14 +31,14 @@ internal sealed record Request(
 internal sealed record PcrSelectionResponse(string HashAlg, int[] Pcrs);
 
 /// <summary>
-/// Exportable reports whether the provider allows the private key to leave it.
+/// UserProtected reports whether the provider prompts the user before the key is used.
 /// </summary>
 internal sealed record EnsureResponse(
     bool Ok,
     string Algorithm,
-    string KeyType,
-    string AttestationType,
+    string Storage,
+    string ProofKind,
     string Provider,
-    bool Exportable,
-    string PublicKeySpki,
+    bool UserProtected,
+    string PublicKeySpkiBase64,
     string PublicKeyFingerprint);

@@ -5,7 +5,7 @@ namespace TelneBex.WindowsDeviceIdentity;
 /// </summary>
 internal sealed record QuoteResponse(
     bool Ok,
-    string AttestationType,
+    string Method,
     string AttestationDataBase64,
     string SignatureBase64,
     string SignatureFormat,

@@ -1,12 +1,12 @@
 namespace TelneBex.WindowsDeviceIdentity;
 
 /// <summary>
-/// Handle is unsigned; name and public area are returned Base64-encoded, never raw bytes.
+/// PublicHandle is unsigned; name and public area are returned Base64-encoded, never raw bytes.
 /// </summary>
 internal sealed record ReadPublicResponse(
     bool Ok,
-    string AttestationType,
-    uint Handle,
+    string Method,
+    uint PublicHandle,
     string PublicAreaBase64,
     string NameBase64,
     string QualifiedNameBase64

@@ -1,0 +1,6 @@
+namespace TelneBex.WindowsDeviceIdentity;
+
+internal sealed record DeleteResponse(
+    bool Ok,
+    bool Deleted
+);
