@@ -73,7 +73,7 @@ internal static class PrivateRuntimeAttestor
             !DateTimeOffset.TryParse(challenge.IssuedAt, out var issued) ||
             !DateTimeOffset.TryParse(challenge.ExpiresAt, out var expires) ||
             issued > now.AddSeconds(5) || expires <= now || expires - issued > TimeSpan.FromMinutes(2))
-            Fail("PRIVATE_CHALLENGE_INVALID");
+            throw new BrokerException("PRIVATE_CHALLENGE_INVALID", "Private runtime attestation failed closed.");
 
         var manifestPath = Path.Combine(TrustRoot, "release", "manifest.json");
         AssertProtected(Path.GetDirectoryName(manifestPath)!, directory: true);
