@@ -101,16 +101,17 @@ internal static class Program
         var path = Text(request, "path");
         Require(new FileInfo(path).Length is >= 2 and <= MaxManifestBytes, "MANIFEST_SIZE_INVALID");
         using var envelope = JsonDocument.Parse(File.ReadAllBytes(path));
-        Require(Text(envelope.RootElement, "schemaVersion") == "telnebex-private-signed-envelope/v1", "MANIFEST_SCHEMA_INVALID");
-        var payloadBase64 = Text(envelope.RootElement, "payload");
+        Require(Text(envelope.RootElement, "schemaVersion", "MANIFEST_SCHEMA_INVALID") == "telnebex-private-signed-envelope/v1",
+            "MANIFEST_SCHEMA_INVALID");
+        var payloadBase64 = Text(envelope.RootElement, "payload", "MANIFEST_SCHEMA_INVALID");
         byte[] payload, signature;
         X509Certificate2 signer;
         try
         {
             payload = Convert.FromBase64String(payloadBase64);
-            signature = Convert.FromBase64String(Text(envelope.RootElement, "signature"));
+            signature = Convert.FromBase64String(Text(envelope.RootElement, "signature", "MANIFEST_SCHEMA_INVALID"));
             signer = X509CertificateLoader.LoadCertificate(
-                Convert.FromBase64String(Text(envelope.RootElement, "signerCertificateDer")));
+                Convert.FromBase64String(Text(envelope.RootElement, "signerCertificateDer", "MANIFEST_SCHEMA_INVALID")));
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException)
         {
@@ -182,11 +183,11 @@ internal static class Program
         return hash.GetHashAndReset();
     }
 
-    private static string Text(JsonElement value, string name)
+    private static string Text(JsonElement value, string name, string code = "REQUEST_INVALID")
     {
         if (value.ValueKind != JsonValueKind.Object || !value.TryGetProperty(name, out var property) ||
             property.ValueKind != JsonValueKind.String)
-            throw new InvalidOperationException("REQUEST_INVALID");
+            throw new InvalidOperationException(code);
         return property.GetString()!;
     }
 
