@@ -55,7 +55,7 @@ internal sealed class BrokerServer(BrokerConfig config, bool singleUse) : IDispo
         return NamedPipeServerStreamAcl.Create(
             config.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
             PipeOptions.Asynchronous | PipeOptions.WriteThrough | PipeOptions.FirstPipeInstance,
-            BrokerProtocol.MaximumResponseBytes, BrokerProtocol.MaximumMessageBytes, security);
+            BrokerProtocol.MaximumMessageBytes, BrokerProtocol.MaximumResponseBytes, security);
     }
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken cancellation)
