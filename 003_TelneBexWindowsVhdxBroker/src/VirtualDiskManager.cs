@@ -59,9 +59,10 @@ internal sealed class VirtualDiskManager(BrokerConfig config) : IDisposable
 
     public void Release(string leaseId)
     {
-        if (!leases.Remove(leaseId, out var lease))
+        if (!leases.TryGetValue(leaseId, out var lease))
             throw new BrokerException("LEASE_NOT_FOUND", "The lease is not held by this broker.");
         Teardown(lease.Disk, lease.DiskPath, lease.MountPath, lease.VolumeGuidPath);
+        leases.Remove(leaseId);
     }
 
     /// <summary>
@@ -98,12 +99,13 @@ internal sealed class VirtualDiskManager(BrokerConfig config) : IDisposable
             try { Inside(first, @"..\escape.bin"); }
             catch (BrokerException) { escapeRejected = true; }
 
-            // Inside the volume (reached by its GUID path, so the lease's own mount point is not in
-            // the chain) a plain folder passes and a junction pointing out of the lease is refused.
-            var plain = first.VolumeGuidPath + "plain";
+            // Inside the second lease's volume (the first is full), reached by its GUID path so that
+            // the lease's own mount point is not in the chain, a plain folder passes and a junction
+            // pointing out of the lease is refused.
+            var plain = second.VolumeGuidPath + "plain";
             Directory.CreateDirectory(plain);
             PathPolicy.RejectExistingReparseChain(Path.Combine(plain, "file.bin"));
-            var junction = first.VolumeGuidPath + "junction";
+            var junction = second.VolumeGuidPath + "junction";
             CreateJunction(junction, config.OwnedRoot);
             try { PathPolicy.RejectExistingReparseChain(Path.Combine(junction, "file.bin")); }
             catch (BrokerException) { junctionRejected = true; }
@@ -246,6 +248,8 @@ internal sealed class VirtualDiskManager(BrokerConfig config) : IDisposable
         layout[76] = 1; // RewritePartition
         PartitionBasicDataGuid.TryWriteBytes(layout.AsSpan(80));
         Guid.NewGuid().TryWriteBytes(layout.AsSpan(96));
+        // GPT_BASIC_DATA_ATTRIBUTE_NO_DRIVE_LETTER: the volume is reached only through its folder.
+        BinaryPrimitives.WriteUInt64LittleEndian(layout.AsSpan(112), 0x8000000000000000);
         Encoding.Unicode.GetBytes("TelneBex lease").CopyTo(layout.AsSpan(120));
         IoControl(drive, IoctlDiskSetDriveLayoutEx, layout, null);
         IoControl(drive, IoctlDiskUpdateProperties, null, null);
