@@ -19,20 +19,26 @@ internal sealed class BrokerServer(BrokerConfig config, bool singleUse) : IDispo
 
     public async Task RunAsync(CancellationToken cancellation)
     {
+        await using var pipe = CreatePipe();
         try
         {
             do
             {
-                await using var pipe = CreatePipe();
-                await pipe.WaitForConnectionAsync(cancellation);
+                var connected = false;
                 try
                 {
+                    await pipe.WaitForConnectionAsync(cancellation);
+                    connected = true;
                     await ServeAsync(pipe, cancellation);
                 }
                 catch (Exception error) when (error is not OperationCanceledException || !cancellation.IsCancellationRequested)
                 {
-                    // A failed connection ends that connection only.
+                    // A failed or abandoned connection ends that connection only.
                 }
+                // The same instance then waits for the next client. .NET disconnects only a pipe it
+                // saw connected; one whose client left before it was accepted is disconnected here.
+                if (connected) pipe.Disconnect();
+                else DisconnectNamedPipe(pipe.SafePipeHandle);
             }
             while (!singleUse);
         }
@@ -180,6 +186,10 @@ internal sealed class BrokerServer(BrokerConfig config, bool singleUse) : IDispo
     [DllImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint clientProcessId);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool DisconnectNamedPipe(SafePipeHandle pipe);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern SafeProcessHandle OpenProcess(
