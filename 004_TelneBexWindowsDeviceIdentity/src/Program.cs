@@ -280,9 +280,17 @@ internal static class Program
             throw new InvalidOperationException(
                 "IDENTITY_TPM_PCR_SELECTION_REQUIRED");
         var selection = NormalizePcrSelection(request.PcrSelection);
-        var values = ParsePcrReadResponse(
-            TbsTransport.Submit(BuildPcrReadCommand(selection)),
-            selection);
+        // PCR_Read answers at most eight digests, so a larger selection is read eight PCRs at a
+        // time.
+        var values = new Dictionary<int, byte[]>();
+        foreach (var pcrs in selection.Pcrs.Chunk(8))
+        {
+            var part = NormalizePcrSelection(new PcrSelectionRequest("sha256", pcrs));
+            foreach (var (pcr, value) in ParsePcrReadResponse(
+                TbsTransport.Submit(BuildPcrReadCommand(part)),
+                part))
+                values.Add(pcr, value);
+        }
         using var stream = new MemoryStream();
         using (var writer = new Utf8JsonWriter(stream))
         {

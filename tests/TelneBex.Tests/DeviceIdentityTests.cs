@@ -30,6 +30,9 @@ public class DeviceIdentityTests
         var values = output.GetProperty("pcrValues").EnumerateArray().ToArray();
         Assert.Equal([0, 7], values.Select(value => value.GetProperty("pcr").GetInt32()));
         Assert.All(values, value => Assert.Equal(32, value.GetProperty("value").GetBytesFromBase64().Length));
+        // More than eight PCRs take more than one PCR_Read.
+        var all = Ok($$$"""{"operation":"read-pcr","pcrSelection":{"hashAlg":"sha256","pcrs":{{{JsonSerializer.Serialize(Enumerable.Range(0, 24))}}}}}""");
+        Assert.Equal(Enumerable.Range(0, 24), all.GetProperty("pcrValues").EnumerateArray().Select(value => value.GetProperty("pcr").GetInt32()));
     }
 
     [Fact]
