@@ -178,7 +178,7 @@ internal static class Program
         if (parsed.LeaseId != lease) throw new BrokerException("SELF_TEST_FAILED", "Protocol round trip failed.");
         // Each forbidden path must be rejected with PATH_INVALID specifically. An acceptance, or
         // any other error code, fails the self-test.
-        foreach (var forbidden in new[] { "relative", @"\\server\share", @"\?\C:\device", @"C:\safe:ads" })
+        foreach (var forbidden in new[] { "relative", @"\\server\share", @"\\?\C:\device", @"C:\safe:ads" })
             try { PathPolicy.StrictLocalPath(forbidden); throw new BrokerException("SELF_TEST_FAILED", "A forbidden path was accepted."); }
             catch (BrokerException e) when (e.Code == "PATH_INVALID") { }
         Console.WriteLine(JsonSerializer.Serialize(new { ok = true, protocol = "telnebex-vhdx-broker/1", networkApiUsed = false, networkFallback = false, assertionPublicKeyAiMaterialExported = false }));
@@ -228,7 +228,20 @@ internal static class Program
                 "TrustedVerifier",
                 "vhdx-broker")
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TelneBex", "VhdxBroker");
+        PathPolicy.RejectExistingReparseChain(serviceDir);
         Directory.CreateDirectory(serviceDir);
+        PathPolicy.RejectExistingReparseChain(serviceDir);
+        // A standard user may create folders under the shared application-data root, and the owner
+        // of a folder can always reset its DACL. So the data folder and each of its parents up to
+        // that root must be owned by LocalSystem, Administrators or the installing account.
+        var applicationData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        for (var directory = serviceDir; directory.Length > applicationData.Length; directory = Path.GetDirectoryName(directory)!)
+        {
+            var owner = new DirectoryInfo(directory).GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
+            if (owner is null || !(owner.IsWellKnown(WellKnownSidType.LocalSystemSid) ||
+                    owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid) || owner == WindowsIdentity.GetCurrent().User))
+                throw new BrokerException("INSTALL_OWNER_INVALID", "A broker data folder is owned by an unprivileged account.");
+        }
         // The permissions are hardened before the config file is written, so the file inherits the
         // locked-down DACL.
         HardenInstallDirectory(installDir, sid);

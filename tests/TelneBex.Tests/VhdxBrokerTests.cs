@@ -76,7 +76,7 @@ public class PathPolicyTests
     [Theory]
     [InlineData("relative")]
     [InlineData(@"\\server\share")]
-    [InlineData(@"\?\C:\device")]
+    [InlineData(@"\\?\C:\device")]
     [InlineData(@"C:\safe:ads")]
     public void SelfTestForbiddenPathsAreRefused(string path)
     {
