@@ -1,5 +1,8 @@
 using System.Diagnostics; using System.Text; using System.Text.RegularExpressions; using System.Security.Cryptography;
 namespace TelneBex.WindowsVhdxBroker;
+internal sealed record PrivateRuntime(
+    string SandboxPolicyVersion,
+    PrivateBlender Blender);
 /// <summary>
 /// Immutable record with value equality, so two instances with identical hashes, version, signer
 /// and file totals compare equal.

@@ -46,7 +46,3 @@ internal sealed record PrivateRelease(
     string RuntimeConfigSha256,
     PrivateArtifact[] Artifacts,
     PrivateRuntime Runtime);
-
-internal sealed record PrivateRuntime(
-    string SandboxPolicyVersion,
-    PrivateBlender Blender);
