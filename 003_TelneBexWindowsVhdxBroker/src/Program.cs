@@ -205,10 +205,10 @@ internal static class Program
         if (sid.IsWellKnown(WellKnownSidType.LocalSystemSid) || sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid))
             throw new BrokerException("AUTHORIZED_SID_INVALID", "A non-system authorized principal is required.");
         // The result of this call decides where the executable is installed.
-        var programData = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         var installDir = verifier
-            ? Path.Combine(programData, "TelneBex", "TrustedVerifier", "bin")
-            : Path.Combine(programData, "TelneBex", "VhdxBroker");
+            ? Path.Combine(programFiles, "TelneBex", "TrustedVerifier", "bin")
+            : Path.Combine(programFiles, "TelneBex", "VhdxBroker");
         // The reparse chain is checked both before and after creation. The directory may already
         // exist, and may be swapped between the check and CreateDirectory.
         PathPolicy.RejectExistingReparseChain(installDir);
