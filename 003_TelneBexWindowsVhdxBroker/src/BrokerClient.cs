@@ -50,12 +50,12 @@ internal static class BrokerClient
             return 0;
         }
         pipe.ReadMode = PipeTransmissionMode.Byte;
-        Write(pipe, new ChallengeRequest("challenge", "telnebex-vhdx-broker/1"));
+        Write(pipe, new ChallengeRequest("challenge", BrokerProtocol.ProtocolVersion));
         var challenge = Deserialize<ChallengeResponse>(
             Read(pipe),
             "CHALLENGE_RESPONSE_INVALID");
         if (!challenge.Ok ||
-            challenge.SchemaVersion != "telnebex-vhdx-broker/1" ||
+            challenge.SchemaVersion != BrokerProtocol.ProtocolVersion ||
             !Guid.TryParseExact(challenge.ChallengeId, "D", out _) ||
             Convert.FromBase64String(challenge.Nonce).Length != 32 ||
             DateTimeOffset.Parse(challenge.ExpiresAt) <= DateTimeOffset.UtcNow)
@@ -65,7 +65,7 @@ internal static class BrokerClient
                 "The broker challenge response is invalid.");
         }
         var request = new BrokerRequest(
-            "telnebex-vhdx-broker/1",
+            BrokerProtocol.ProtocolVersion,
             clientOperation.Operation,
             clientOperation.RequestId,
             challenge.ChallengeId,
@@ -75,7 +75,7 @@ internal static class BrokerClient
             clientOperation.PrivateChallengeBase64);
         Write(pipe, request);
         var response = Deserialize<BrokerResponse>(Read(pipe), "BROKER_RESPONSE_INVALID");
-        if (response.SchemaVersion != "telnebex-vhdx-broker/1" ||
+        if (response.SchemaVersion != BrokerProtocol.ProtocolVersion ||
             response.RequestId != clientOperation.RequestId ||
             (response.Ok && response.LeaseId != clientOperation.LeaseId))
         {
@@ -166,7 +166,7 @@ internal static class BrokerClient
             return;
         }
         using var process = OpenProcess(
-            0x1000,
+            Program.ProcessQueryLimitedInformation,
             false,
             pid);
         if (process.IsInvalid)
@@ -203,7 +203,7 @@ internal static class BrokerClient
     {
         var status = GetSecurityInfo(
             pipe,
-            6,
+            Program.SecurityObjectTypeKernel,
             1,
             out var owner,
             out _,
@@ -274,7 +274,7 @@ internal static class BrokerClient
             {
                 break;
             }
-            if (memory.Length + read > 8192)
+            if (memory.Length + read > BrokerProtocol.MaximumMessageBytes)
             {
                 throw new BrokerException(
                     "CLIENT_REQUEST_TOO_LARGE",
@@ -310,7 +310,7 @@ internal static class BrokerClient
             {
                 break;
             }
-            if (value == 0 || memory.Length >= 16 * 1024)
+            if (value == 0 || memory.Length >= BrokerProtocol.MaximumResponseBytes)
             {
                 throw new BrokerException(
                     "BROKER_RESPONSE_INVALID",
@@ -340,7 +340,7 @@ internal static class BrokerClient
     {
         var bytes = System.Text.Encoding.UTF8.GetBytes(
             JsonSerializer.Serialize(value, BrokerProtocol.JsonOptions) + "\n");
-        if (bytes.Length > 8 * 1024)
+        if (bytes.Length > BrokerProtocol.MaximumMessageBytes)
         {
             throw new BrokerException(
                 "CLIENT_REQUEST_TOO_LARGE",

@@ -127,7 +127,7 @@ internal sealed class BrokerServer(BrokerConfig config, bool singleUse) : IDispo
     {
         if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var processId) || processId == 0)
             throw new BrokerException("CLIENT_IDENTITY_REJECTED", "The pipe client process is unavailable.");
-        using var process = OpenProcess(0x1000, false, processId);
+        using var process = OpenProcess(Program.ProcessQueryLimitedInformation, false, processId);
         if (process.IsInvalid || !OpenProcessToken(process, 0x0008, out var token))
             throw new BrokerException("CLIENT_IDENTITY_REJECTED", "The pipe client token is unavailable.");
         using (token)

@@ -92,8 +92,8 @@ internal static class Program
         IntPtr dacl,
         IntPtr sacl);
     [DllImport("kernel32.dll")] private static extern IntPtr LocalFree(IntPtr memory);
-    private const uint ProcessQueryLimitedInformation = 0x00001000;
-    private const uint SecurityObjectTypeKernel = 6;
+    internal const uint ProcessQueryLimitedInformation = 0x00001000;
+    internal const uint SecurityObjectTypeKernel = 6;
     private const uint DaclSecurityInformation = 0x00000004;
     private const uint GrantAccess = 1;
     private const uint NoInheritance = 0;
@@ -166,12 +166,12 @@ internal static class Program
     {
         var root = OwnedRoot();
         var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? throw new BrokerException("IDENTITY_UNAVAILABLE", "Current SID unavailable.");
-        var config = BrokerProtocol.ValidateConfig(new BrokerConfig("telnebex-vhdx-broker/1", sid, root, "TelneBex.VhdxBroker.Test.selftest", 16, 2048));
+        var config = BrokerProtocol.ValidateConfig(new BrokerConfig(BrokerProtocol.ProtocolVersion, sid, root, "TelneBex.VhdxBroker.Test.selftest", 16, 2048));
         var run = Guid.NewGuid().ToString("D");
         var nonce = BrokerProtocol.NewNonce();
         var lease = Guid.NewGuid().ToString("D");
         var requestId = Guid.NewGuid().ToString("D");
-        var request = new BrokerRequest("telnebex-vhdx-broker/1", "create", requestId, run, nonce, lease, 64, null);
+        var request = new BrokerRequest(BrokerProtocol.ProtocolVersion, "create", requestId, run, nonce, lease, 64, null);
         var parsed = BrokerProtocol.ParseAndValidateRequest(JsonSerializer.Serialize(request, BrokerProtocol.JsonOptions), run, nonce, config);
         // The request is serialized and then parsed back, so this checks that the lease survives
         // the round trip.
@@ -181,7 +181,7 @@ internal static class Program
         foreach (var forbidden in new[] { "relative", @"\\server\share", @"\\?\C:\device", @"C:\safe:ads" })
             try { PathPolicy.StrictLocalPath(forbidden); throw new BrokerException("SELF_TEST_FAILED", "A forbidden path was accepted."); }
             catch (BrokerException e) when (e.Code == "PATH_INVALID") { }
-        Console.WriteLine(JsonSerializer.Serialize(new { ok = true, protocol = "telnebex-vhdx-broker/1", networkApiUsed = false, networkFallback = false, assertionPublicKeyAiMaterialExported = false }));
+        Console.WriteLine(JsonSerializer.Serialize(new { ok = true, protocol = BrokerProtocol.ProtocolVersion, networkApiUsed = false, networkFallback = false, assertionPublicKeyAiMaterialExported = false }));
         return 0;
     }
 
@@ -191,7 +191,7 @@ internal static class Program
         if (IsElevated() || !pipeName.StartsWith("TelneBex.VhdxBroker.Test.", StringComparison.Ordinal))
             throw new BrokerException("TEST_MODE_REJECTED", "Test mode is restricted to a non-elevated token and test pipe namespace.");
         // A single-use server with a 60 second cancellation deadline, so a test run cannot linger.
-        using var server = new BrokerServer(new BrokerConfig("telnebex-vhdx-broker/1", sid, OwnedRoot(), pipeName, 16, 2048), singleUse: true);
+        using var server = new BrokerServer(new BrokerConfig(BrokerProtocol.ProtocolVersion, sid, OwnedRoot(), pipeName, 16, 2048), singleUse: true);
         using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         server.RunAsync(cancellation.Token).GetAwaiter().GetResult();
         return 0;
@@ -247,7 +247,7 @@ internal static class Program
         HardenInstallDirectory(installDir, sid);
         HardenInstallDirectory(serviceDir, sid);
         var config = BrokerProtocol.ValidateConfig(new(
-            "telnebex-vhdx-broker/1", sid.Value, serviceDir,
+            BrokerProtocol.ProtocolVersion, sid.Value, serviceDir,
             verifier ? VerifierPipeName : WorkerPipeName, 16, 2048));
         var configPath = Path.Combine(serviceDir, "broker-config.json");
         // The config is written to a sibling temp file and then moved over the real path. A reader
