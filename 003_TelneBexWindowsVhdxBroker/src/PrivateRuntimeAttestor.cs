@@ -81,11 +81,10 @@ internal static class PrivateRuntimeAttestor
         // The manifest stays locked while its signature is verified by path and for the rest of
         // the attestation.
         using var manifestStream = ReadLocked(manifestPath);
-        PrivateRelease release;
         var manifestEnvelope = PrivateAuthenticodeVerifier.VerifyManifest(
             manifestPath, config.ReleaseSignerCertificateDerSha256,
             config.ReleaseSignerSpkiSha256, config.ManifestSha256);
-        release = Deserialize<PrivateRelease>(
+        var release = Deserialize<PrivateRelease>(
             DecodeCanonical(manifestEnvelope.PayloadBase64, 49152), "PRIVATE_MANIFEST_INVALID");
         if (release.SchemaVersion != "telnebex-private-release-manifest/v1" ||
             release.TrustMode != "private-pinned" ||
@@ -423,7 +422,7 @@ internal static class PrivateRuntimeAttestor
         {
             AssertProtected(directory, directory: true);
             if (SamePath(directory, root)) return;
-            directory = Path.GetDirectoryName(directory!)
+            directory = Path.GetDirectoryName(directory)
                 ?? throw new BrokerException("PRIVATE_PATH_INVALID", "The artifact path is invalid.");
         }
         Fail("PRIVATE_PATH_INVALID");

@@ -126,7 +126,7 @@ internal static class Program
                 // SID equal to the caller's own.
                 if (IsElevated() ||
                     !args[1].StartsWith("TelneBex.VhdxBroker.Test.", StringComparison.Ordinal) ||
-                    args[2] != System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value)
+                    args[2] != WindowsIdentity.GetCurrent().User?.Value)
                     throw new BrokerException(
                         "TEST_MODE_REJECTED",
                         "Native test-client mode is restricted to the current non-elevated user.");
@@ -165,7 +165,7 @@ internal static class Program
     private static int SelfTest()
     {
         var root = OwnedRoot();
-        var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? throw new BrokerException("IDENTITY_UNAVAILABLE", "Current SID unavailable.");
+        var sid = WindowsIdentity.GetCurrent().User?.Value ?? throw new BrokerException("IDENTITY_UNAVAILABLE", "Current SID unavailable.");
         var config = BrokerProtocol.ValidateConfig(new BrokerConfig(BrokerProtocol.ProtocolVersion, sid, root, "TelneBex.VhdxBroker.Test.selftest", 16, 2048));
         var run = Guid.NewGuid().ToString("D");
         var nonce = BrokerProtocol.NewNonce();
@@ -261,9 +261,8 @@ internal static class Program
         if (manager == IntPtr.Zero) ThrowLastError("SCM_OPEN_FAILED");
         try
         {
-            var verifierService = verifier;
-            var serviceName = verifierService ? VerifierServiceName : WorkerServiceName;
-            var displayName = verifierService
+            var serviceName = verifier ? VerifierServiceName : WorkerServiceName;
+            var displayName = verifier
                 ? "G-push trusted-verifier VHDX broker"
                 : "G-push bounded VHDX broker";
             // Runs under the default LocalSystem account, since the start name and password are
@@ -318,7 +317,7 @@ internal static class Program
             // The size must be 2 to 16384 bytes inclusive. Anything outside that range is rejected
             // before JSON parsing is attempted.
             if (bytes.Length is < 2 or > 16384) throw new BrokerException("BROKER_CONFIG_INVALID", "Broker config size invalid.");
-            var config = BrokerProtocol.ValidateConfig(System.Text.Json.JsonSerializer.Deserialize<BrokerConfig>(bytes, BrokerProtocol.JsonOptions));
+            var config = BrokerProtocol.ValidateConfig(JsonSerializer.Deserialize<BrokerConfig>(bytes, BrokerProtocol.JsonOptions));
             GrantAuthorizedClientProcessQueryAccess(config.AuthorizedSid);
             serviceCancellation = new CancellationTokenSource();
             serviceServer = new BrokerServer(config, singleUse: false);
@@ -411,7 +410,7 @@ internal static class Program
 
     private static bool IsElevated()
     {
-        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+        using var identity = WindowsIdentity.GetCurrent();
         // True only when the token actually carries the Administrators role. Under UAC that means
         // the process was elevated.
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
