@@ -34,7 +34,7 @@ internal static class Program
                   IdentityJsonContext.Default.Request)
               ?? throw new InvalidOperationException(
                     "IDENTITY_REQUEST_INVALID");
-            if (request is null || string.IsNullOrWhiteSpace(request.Operation))
+            if (string.IsNullOrWhiteSpace(request.Operation))
                 throw new InvalidOperationException("IDENTITY_REQUEST_INVALID");
 
             var operation = request.Operation;
