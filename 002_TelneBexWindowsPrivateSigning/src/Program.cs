@@ -1,16 +1,5 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Formats.Asn1;
 using System.IO;
-using System.Net.Security;
-using System.Reflection.Metadata;
-using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
-using System.Security.AccessControl;
-using System.Security.Authentication;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;

@@ -1,4 +1,3 @@
-using System.Diagnostics; using System.Text; using System.Text.RegularExpressions; using System.Security.Cryptography;
 namespace TelneBex.WindowsVhdxBroker;
 internal sealed record PrivateRuntime(
     string SandboxPolicyVersion,

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Linq;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Security.Principal;
